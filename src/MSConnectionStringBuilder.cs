@@ -1,0 +1,103 @@
+using RaldaNo.EvtaRia.Core;
+using System.Data.SqlClient;
+
+namespace RaldaNo.EvtaRia.MSSQL
+{
+  /// <summary>
+  /// Every setting not listed below as a field is kept in the SqlConnectionStringBuilder, so only
+  /// those settings reach the connection string.
+  /// </summary>
+  public class MSConnectionStringBuilder : IDBConnectionStringBuilder
+  {
+    private readonly SqlConnectionStringBuilder m_MsSb;
+
+    public int DefaultPort
+    {
+      // Returned as is; Port is not written into the connection string, so this value does not
+      // change where SqlClient connects.
+      get { return 1521; }
+    }
+
+    public DBServerType ServerType { get; set;}
+    public string DatabaseID { get; set; }
+    public string Database
+    {
+      get { return m_MsSb.InitialCatalog; }
+      set { m_MsSb.InitialCatalog = value; }
+    }
+
+    public string DataSource
+    {
+      get { return m_MsSb.DataSource; }
+      set { m_MsSb.DataSource = value; }
+    }
+
+    /// <summary>
+    /// Port, Role, pool increments, lifetime, dialect and charset are stored only here and never
+    /// reach GetConnectionString.
+    /// </summary>
+    public int Port { get; set; }
+
+    public string Role { get; set; }
+
+    public string UserID
+    {
+      get { return m_MsSb.UserID; }
+      set { m_MsSb.UserID = value; }
+    }
+
+    public string Password
+    {
+      get { return m_MsSb.Password; }
+      set { m_MsSb.Password = value; }
+    }
+
+    public bool Pooling
+    {
+      get { return m_MsSb.Pooling; }
+      set { m_MsSb.Pooling = value; }
+    }
+
+    public int MinPoolSize
+    {
+      get { return m_MsSb.MinPoolSize; }
+      set { m_MsSb.MinPoolSize = value; }
+    }
+
+    public int MaxPoolSize
+    {
+      get { return m_MsSb.MaxPoolSize; }
+      set { m_MsSb.MaxPoolSize = value; }
+    }
+
+    public int IncrPoolSize { get; set; }
+    public int DecrPoolSize { get; set; }
+
+    public int ConnectionLifetime { get; set; }
+
+    public int ConnectionTimeOut
+    {
+      get { return m_MsSb.ConnectTimeout; }
+      set { m_MsSb.ConnectTimeout = value; }
+    }
+
+    public int Dialect { get; set; }
+    public string Charset { get; set; }
+
+    public MSConnectionStringBuilder()
+    {
+      // Pool capped at 20 connections; MARS lets one connection keep several open readers.
+      m_MsSb = new SqlConnectionStringBuilder { MaxPoolSize = 20, MultipleActiveResultSets = true };
+    }
+
+    public string GetConnectionString()
+    {
+      return m_MsSb.ConnectionString;
+    }
+
+    public override string ToString()
+    {
+      return m_MsSb.ConnectionString;
+    }
+  }
+}

@@ -1,0 +1,4 @@
+namespace RaldaNo.EvtaRia.MSSQL
+{
+    public delegate void TDParameterCollectionChangedDelegate();
+}
