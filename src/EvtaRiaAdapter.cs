@@ -96,7 +96,7 @@ namespace RaldaNo.EvtaRia.MSSQL
                     {
                         case "CURRENT_TIMESTAMP":
                         {
-                            AddColumn(table, field, typeof(DateTime), DateTime.Now);
+                            AddColumn(table, field.Trim(), typeof(DateTime), DateTime.Now);
                             break;
                         }
                     }
@@ -114,7 +114,6 @@ namespace RaldaNo.EvtaRia.MSSQL
         private static void AddColumn(DataTable table, string columnName, Type columnType, object value)
         {
             var column = new DataColumn(columnName) {DataType = columnType};
-            // The untrimmed field text is used as the column name, so any leading space is kept;
             // Add throws if that name already exists.
             table.Columns.Add(column);
             foreach (DataRow row in table.Rows)

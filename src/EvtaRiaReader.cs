@@ -37,11 +37,11 @@ namespace RaldaNo.EvtaRia.MSSQL
         }
 
         /// <summary>
-        /// Indexers bypass alias translation, so string lookups need the real column name.
+        /// The string indexer finds the column by its alias, as GetOrdinal does.
         /// </summary>
         object IDataRecord.this[int i] => DataReader[i];
 
-        object IDataRecord.this[string name] => DataReader[name];
+        object IDataRecord.this[string name] => DataReader[GetOrdinal(name)];
 
         public object GetValue(int i)
         {

@@ -5,7 +5,7 @@ namespace RaldaNo.EvtaRia.MSSQL
 {
   /// <summary>
   /// Every setting not listed below as a field is kept in the SqlConnectionStringBuilder, so only
-  /// those settings reach the connection string.
+  /// those settings and Port reach the connection string.
   /// </summary>
   public class MSConnectionStringBuilder : IDBConnectionStringBuilder
   {
@@ -13,9 +13,8 @@ namespace RaldaNo.EvtaRia.MSSQL
 
     public int DefaultPort
     {
-      // Returned as is; Port is not written into the connection string, so this value does not
-      // change where SqlClient connects.
-      get { return 1521; }
+      // SQL Server's port; a Port left 0 connects here.
+      get { return 1433; }
     }
 
     public DBServerType ServerType { get; set;}
@@ -33,8 +32,8 @@ namespace RaldaNo.EvtaRia.MSSQL
     }
 
     /// <summary>
-    /// Port, Role, pool increments, lifetime, dialect and charset are stored only here and never
-    /// reach GetConnectionString.
+    /// Role, pool increments, lifetime, dialect and charset are stored only here and never reach
+    /// GetConnectionString; a Port that is set goes into the data source as "host,port".
     /// </summary>
     public int Port { get; set; }
 
@@ -92,12 +91,13 @@ namespace RaldaNo.EvtaRia.MSSQL
 
     public string GetConnectionString()
     {
-      return m_MsSb.ConnectionString;
+      return Port == 0 ? m_MsSb.ConnectionString
+        : new SqlConnectionStringBuilder(m_MsSb.ConnectionString) { DataSource = DataSource + "," + Port }.ConnectionString;
     }
 
     public override string ToString()
     {
-      return m_MsSb.ConnectionString;
+      return GetConnectionString();
     }
   }
 }

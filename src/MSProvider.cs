@@ -122,24 +122,12 @@ namespace RaldaNo.EvtaRia.MSSQL
 
     public ITDTransaction BeginTransaction(int connectionTimeout)
     {
-      // The timeout is changed on the shared builder only for this one connection and restored in
-      // finally, even when Open throws; calls from several threads at once can see each other's
-      // value.
-      int oldTimeout = ConnectionStringBuilder.ConnectionTimeOut;
-      try
-      {
-        ConnectionStringBuilder.ConnectionTimeOut = connectionTimeout;
-        // Built from the builder, not from ConnectionString, so a string set directly is bypassed
-        // here.
-        SqlConnection conn = new SqlConnection(ConnectionStringBuilder.ToString());
-        conn.Open();
+      // Connects where BeginTransaction() does, with the given connect timeout for this one
+      // connection.
+      SqlConnection conn = new SqlConnection(new SqlConnectionStringBuilder(ConnectionString) { ConnectTimeout = connectionTimeout }.ConnectionString);
+      conn.Open();
 
-        return new TDTransaction(conn.BeginTransaction());
-      }
-      finally
-      {
-        ConnectionStringBuilder.ConnectionTimeOut = oldTimeout;
-      }
+      return new TDTransaction(conn.BeginTransaction());
     }
 
     public ITDTransaction BeginTransaction(TransactionType transactionType, string userName, string password,
@@ -479,7 +467,7 @@ namespace RaldaNo.EvtaRia.MSSQL
         }
 
         // User-defined errors raised with RAISERROR or THROW start at 50000.
-        return new TDDBException(sqlEx, error, $"{sqlEx.Number}", sqlEx.Message, sqlEx.Number < 50000 ? OutputDataExceptionTypeEnum.UserError : OutputDataExceptionTypeEnum.DatabaseError);
+        return new TDDBException(sqlEx, error, $"{sqlEx.Number}", sqlEx.Message, sqlEx.Number < 50000 ? OutputDataExceptionTypeEnum.DatabaseError : OutputDataExceptionTypeEnum.UserError);
       }
       else
         return ex;

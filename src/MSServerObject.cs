@@ -83,8 +83,8 @@ namespace RaldaNo.EvtaRia.MSSQL
               sql.Append(param.Name);
               sql.Append(" OUTPUT");
 
-              if (param.IsCursor)
-                sql.Insert(0, $"DECLARE {param.Name} CURSOR;\n");
+              // Every output is declared, so the EXEC batch runs on its own.
+              sql.Insert(0, $"DECLARE {param.Name} {(param.IsCursor ? "CURSOR" : param.Type)};\n");
             }
             else sql.Append(inputParamsSplit[i]);
 
@@ -97,6 +97,7 @@ namespace RaldaNo.EvtaRia.MSSQL
 
           return sql.ToString();
         }
+        case "IF":
         case "TF":
           {
             if (inputSql.ToUpper().StartsWith("SELECT"))

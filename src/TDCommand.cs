@@ -276,8 +276,15 @@ namespace RaldaNo.EvtaRia.MSSQL
                                             " FROM " + DBObjectName + "(" + GetParametersValueList(so) + ")";
                     break;
 
+                case DBObjectTypeEnum.Table:
+                case DBObjectTypeEnum.View:
+                    // Tables and views are selected from like functions, without an argument list.
+                    DbCommand.CommandText = "SELECT " +
+                                            (string.IsNullOrWhiteSpace(DBObjectOutputFields) ? "*" : DBObjectOutputFields) +
+                                            " FROM " + DBObjectName;
+                    break;
+
                 default:
-                    // Tables and views leave CommandText unchanged.
                     if(so.Type == "FN")
                         DbCommand.CommandText = "SELECT [dbo]." + DBObjectName + "(" + GetParametersValueList(so) + ")";
                     break;
@@ -449,10 +456,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                     {
                         if (soParameter.IsCursor)
                             variableList.Append(", " + soParameter.Name + " cursor");
-                        else
+                        else if (!((SqlCommand)DbCommand).Parameters.Contains(soParameter.Name))
                         {
-                            // Adds to the command each time it is called, so repeated builds on
-                            // one command add the same output parameter again.
+                            // Added once, so repeated builds on one command keep one output
+                            // parameter.
                             var newParameter = ((SqlCommand)DbCommand).Parameters.Add(soParameter.Name,
                                 GetSqlDbTypeFromString(soParameter.Type));
                             newParameter.Size = soParameter.Length;

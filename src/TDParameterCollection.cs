@@ -46,44 +46,44 @@ namespace RaldaNo.EvtaRia.MSSQL
 
         public static int FromDBType(DBType type) {
             switch (type) {
-                case DBType.xml: return 23;
-                case DBType.blob: return 0;
+                case DBType.xml: return 25;
+                case DBType.blob: return 7;
                 case DBType.binary: return 1;
                 case DBType.bit: return 2;
                 case DBType.char_: return 3;
                 case DBType.cursor: return 31;
-                case DBType.datetime: return 5;
-                case DBType.decimal_: return 9;
+                case DBType.datetime: return 4;
+                case DBType.decimal_: return 5;
                 case DBType.float_: return 6;
                 case DBType.guid: return 14;
                 case DBType.integer: return 8;
-                case DBType.int32: return 5;
-                case DBType.money: return 16;
-                case DBType.nchar: return 18;
-                case DBType.ntext: return 32;
-                case DBType.varbinary: return 4;
-                case DBType.varchar: return 7;
+                case DBType.int32: return 8;
+                case DBType.money: return 9;
+                case DBType.nchar: return 10;
+                case DBType.ntext: return 11;
+                case DBType.varbinary: return 21;
+                case DBType.varchar: return 22;
                 default: return 22;
             }
         }
         public static DBType ToDBType(int type) {
             switch (type) {
-                case 23: return DBType.xml;
-                case 0: return DBType.blob;
+                case 25: return DBType.xml;
+                case 7: return DBType.blob;
                 case 1: return DBType.binary;
                 case 2: return DBType.bit;
                 case 3: return DBType.char_;
                 case 31: return DBType.cursor;
-                case 5: return DBType.datetime;
-                case 9: return DBType.decimal_;
+                case 4: return DBType.datetime;
+                case 5: return DBType.decimal_;
                 case 6: return DBType.float_;
                 case 14: return DBType.guid;
                 case 8: return DBType.integer;
-                case 16: return DBType.money;
-                case 18: return DBType.nchar;
-                case 32: return DBType.ntext;
-                case 4: return DBType.varbinary;
-                case 7: return DBType.varchar;
+                case 9: return DBType.money;
+                case 10: return DBType.nchar;
+                case 11: return DBType.ntext;
+                case 21: return DBType.varbinary;
+                case 22: return DBType.varchar;
                 default: return DBType.object_;
             }
         }

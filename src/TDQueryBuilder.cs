@@ -13,7 +13,7 @@ namespace RaldaNo.EvtaRia.MSSQL
                     query = string.Format("DECLARE @RESULTCURSOR CURSOR; EXEC {0} {1}, @RESULTCURSOR OUTPUT", dbObjectTypeName, input);
                     break;
                 case DBObjectTypeEnum.table_valued_function:
-                    query = string.Format("{0} {1} {2}({3})", (recordsCount == 0 ? "SELECT" : string.Format("SELECT TOP {0}", recordsCount)), output.Replace("+", "||"), dbObjectTypeName, input);
+                    query = string.Format("{0} {1} FROM {2}({3})", (recordsCount == 0 ? "SELECT" : string.Format("SELECT TOP {0}", recordsCount)), output.Replace("+", "||"), dbObjectTypeName, input);
                     break;
                 default:
                     query = string.Format("{0} {1} FROM {2} {3}", (recordsCount == 0 ? "SELECT" : string.Format("SELECT TOP {0}", recordsCount)), output.Replace("+", "||"), dbObjectTypeName, input);
