@@ -67,16 +67,6 @@ namespace RaldaNo.EvtaRia.MSSQL
         /// <summary>
         /// Allow to release the command and all resources of TDCommand object
         /// </summary>
-        ~TDCommand()
-        {
-            // The finalizer calls the same Dispose as user code, so Dispose may run twice and then
-            // disposes DbCommand again.
-            Dispose();
-        }
-
-        /// <summary>
-        /// Allow to release the command and all resources of TDCommand object
-        /// </summary>
         public override void Dispose()
         {
             if (m_ParameterCollection != null)

@@ -206,6 +206,8 @@ namespace RaldaNo.EvtaRia.MSSQL.Tests
                 var function = m_Provider.CreateCommand("P_TF", "ID, NAME", connection);
                 m_Provider.FillParameters(function, "@MINID", 2);
                 var adapter = m_Provider.CreateDataAdapter(function);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 Assert.Equal(2, adapter.FillDataTable(new DataTable()).Rows.Count);
                 Assert.Equal("@MINID", adapter.GetFillParameters().Single().ParameterName);
 
