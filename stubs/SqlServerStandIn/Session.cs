@@ -11,6 +11,7 @@ sealed class Session(StandInServer server, TcpClient client)
     Engine m_Engine;
     int m_PacketSize = 4096;
     long m_Transactions;
+    int m_LastHandle;
 
     public void Run()
     {
@@ -153,7 +154,7 @@ sealed class Session(StandInServer server, TcpClient client)
                     first = 2;
                     break;
                 case 13: // sp_prepexec @handle OUTPUT, @params, @stmt, values
-                    handle = m_Prepared.Count + 1;
+                    handle = ++m_LastHandle;
                     m_Prepared[handle] = (statement = (string)parameters[2].Value, declarations = (string)parameters[1].Value);
                     first = 3;
                     break;
