@@ -72,6 +72,9 @@ namespace RaldaNo.EvtaRia.MSSQL
         }
         public int Fill(DataSet dataSet)
         {
+            DbDataAdapter.SelectCommand = TDCommand.DbCommand;
+            if (!string.IsNullOrEmpty(TDCommand.DBObjectName))
+                TDCommand.BuildQuery(TDCommandType.ExecuteReader);
             return DbDataAdapter.Fill(dataSet);
         }
         public DataTable FillDataTable(DataTable table)
@@ -114,8 +117,9 @@ namespace RaldaNo.EvtaRia.MSSQL
         private static void AddColumn(DataTable table, string columnName, Type columnType, object value)
         {
             var column = new DataColumn(columnName) {DataType = columnType};
-            // Add throws if that name already exists.
-            table.Columns.Add(column);
+            // A column of that name, from an earlier fill, is filled again.
+            if (!table.Columns.Contains(columnName))
+                table.Columns.Add(column);
             foreach (DataRow row in table.Rows)
                 row[columnName] = value;
         }

@@ -59,7 +59,7 @@ namespace RaldaNo.EvtaRia.MSSQL
                 {
                     // DateTime.MinValue falls outside the SQL datetime range, so it is raised to
                     // SqlDateTime.MinValue.
-                    if (DataParameter.Value != DBNull.Value && ((DateTime)DataParameter.Value) == DateTime.MinValue)
+                    if (DataParameter.Value is DateTime date && date == DateTime.MinValue)
                     {
                         DataParameter.Value = SqlDateTime.MinValue;
                     }

@@ -67,13 +67,12 @@ namespace RaldaNo.EvtaRia.MSSQL
             if (!row.IsOutput)
               iCount++;
 
-          // An empty argument list skips the count check, and input parameters are then filled
-          // from an empty split.
-          if (inputParamsSplit[0].Trim() != string.Empty && iCount != inputParamsSplit.Length)
+          // An empty argument list gives no inputs.
+          if (iCount != (inputParamsSplit[0].Trim() == string.Empty ? 0 : inputParamsSplit.Length))
             throw new Exception($"Parameters count for {Name} is wrong.");
 
-          // Arguments are matched by parameter position, so the count and order of the cached
-          // parameters must match the call.
+          // Arguments are matched to the input parameters in their cached order.
+          int input = 0;
           for (int i = 0; i < Parameters.Count; i++)
           {
             sql.Append(" ");
@@ -86,7 +85,7 @@ namespace RaldaNo.EvtaRia.MSSQL
               // Every output is declared, so the EXEC batch runs on its own.
               sql.Insert(0, $"DECLARE {param.Name} {(param.IsCursor ? "CURSOR" : param.Type)};\n");
             }
-            else sql.Append(inputParamsSplit[i]);
+            else sql.Append(inputParamsSplit[input++]);
 
             if (i < Parameters.Count - 1)
               sql.Append(",");
@@ -111,7 +110,7 @@ namespace RaldaNo.EvtaRia.MSSQL
             // A table function with no inputs needs "()" when used in FROM. Example: "SELECT *
             // FROM TF1" becomes "SELECT * FROM TF1()"; every occurrence of the name, in any case,
             // is replaced.
-            if (iCount == 0 && !inputSql.Contains($"{Name}()"))
+            if (iCount == 0 && !inputSql.ToUpper().Contains($"{Name}()"))
               return Regex.Replace(inputSql, $@"(?i){Name}", $"{Name}()");
 
             return inputSql;

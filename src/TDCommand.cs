@@ -251,7 +251,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                         DbCommand.CommandText = DBObjectName;
                     }
                     else if (commandType == TDCommandType.ExecuteReader)
+                    {
+                        DbCommand.CommandType = CommandType.Text;
                         DbCommand.CommandText = GetVariablesList(so) + " EXEC " + DBObjectName + " " + GetParametersValueList(so);
+                    }
 
                     // Runs for every procedure call so string and decimal parameters get their
                     // size, precision and scale from the metadata.

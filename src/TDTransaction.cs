@@ -33,7 +33,7 @@ namespace RaldaNo.EvtaRia.MSSQL {
         }
         public void Dispose() {
             try {
-                if (this.m_IsTransactionActive) this.Transaction.Rollback();
+                if (this.m_IsTransactionActive) { try { this.Transaction.Rollback(); } finally { this.m_IsTransactionActive = false; } }
             } finally {
                 if (!this.m_IsDisposed) {
                     this.Connection.Close();

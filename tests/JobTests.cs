@@ -126,6 +126,7 @@ namespace RaldaNo.EvtaRia.MSSQL.Tests
                     Assert.Equal("pear", reader["NAME"]);
                 }
                 Assert.Equal(new object[] { 1, 2, 3 }, Column(m_Provider.CreateCommand("SELECT ID FROM P_ALL", connection).ExecuteReader(), 0));
+                Assert.Equal(new object[] { "pear", "plum" }, Column(m_Provider.CreateCommand("SELECT ID, NAME FROM P_RANGE(2, 3)", connection).ExecuteReader(), 1));
             }
         }
 
@@ -139,6 +140,7 @@ namespace RaldaNo.EvtaRia.MSSQL.Tests
                 procedure.Parameters.Add("@TOTAL", DBType.integer).Direction = ParameterDirection.Output;
                 procedure.ExecuteNonQuery();
                 Assert.Equal(2, m_Provider.GetParameter(procedure, "TOTAL").Value);
+                Assert.Equal(new object[] { "pear", "plum" }, Column(procedure.ExecuteReader(), 1));
 
                 var reader = m_Provider.CreateCommand("p_items", "ID, NAME", connection);
                 m_Provider.FillParameters(reader, "@MINID", 3);
@@ -208,11 +210,14 @@ namespace RaldaNo.EvtaRia.MSSQL.Tests
                 var adapter = m_Provider.CreateDataAdapter(function);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
+                Assert.Equal(2, adapter.Fill(new DataSet()));
                 Assert.Equal(2, adapter.FillDataTable(new DataTable()).Rows.Count);
                 Assert.Equal("@MINID", adapter.GetFillParameters().Single().ParameterName);
 
-                var stamped = m_Provider.FillDataTable("stamped", m_Provider.CreateCommand("SELECT ID, CURRENT_TIMESTAMP FROM P_ITEMS(2)", connection));
-                Assert.Equal(2, stamped.Rows.Count);
+                var stampedCommand = m_Provider.CreateCommand("SELECT ID, CURRENT_TIMESTAMP FROM P_ITEMS(2)", connection);
+                var stamped = m_Provider.FillDataTable("stamped", stampedCommand);
+                m_Provider.FillDataTable(stamped, stampedCommand);
+                Assert.Equal(4, stamped.Rows.Count);
                 Assert.IsType<DateTime>(stamped.Rows[0]["CURRENT_TIMESTAMP"]);
 
                 var table = new DataTable();

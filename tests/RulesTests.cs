@@ -32,6 +32,7 @@ namespace RaldaNo.EvtaRia.MSSQL.Tests
         [InlineData("SELECT ID, datetime FROM ITEMS", "SELECT ID, [DATETIME] FROM ITEMS")]
         [InlineData("SELECT * FROM P_ITEMS(1)", "DECLARE @RESULTCURSOR CURSOR;\nDECLARE @TOTAL INT;\nEXEC P_ITEMS 1, @TOTAL OUTPUT, @RESULTCURSOR OUTPUT")]
         [InlineData("SELECT * FROM p_all", "SELECT * FROM P_ALL()")]
+        [InlineData("select * from p_all()", "select * from p_all()")]
         public void OlderSqlIsRewritten(string sql, string rewritten)
         {
             Assert.Equal(rewritten, m_Provider.CreateCommand(sql).CommandText);
@@ -41,6 +42,7 @@ namespace RaldaNo.EvtaRia.MSSQL.Tests
         public void ObjectCommandsRejectWrongCalls()
         {
             Assert.Equal("Parameters count for P_ITEMS is wrong.", Assert.ThrowsAny<Exception>(() => m_Provider.CreateCommand("SELECT * FROM P_ITEMS(1, 2)")).Message);
+            Assert.Equal("Parameters count for P_RANGE is wrong.", Assert.ThrowsAny<Exception>(() => m_Provider.CreateCommand("SELECT * FROM P_RANGE()")).Message);
             Assert.Equal("P_NONE not found in ServerObjects", Assert.ThrowsAny<Exception>(() => m_Provider.CreateCommand("SELECT * FROM P_NONE")).Message);
             Assert.Equal("Server object NONE is not found.", Assert.ThrowsAny<Exception>(() => m_Provider.CreateCommand("none", "").ExecuteReader()).Message);
             Assert.Equal("Cannot use ExecuteScalar for Stored Procedure.", Assert.ThrowsAny<Exception>(() => m_Provider.CreateCommand("P_ITEMS", "").ExecuteScalar()).Message);
