@@ -184,7 +184,6 @@ namespace RaldaNo.EvtaRia.MSSQL
         return;
 
       int indexer = 0;
-      DBType odbcDbType = new DBType();
       // A trailing name with no value after it is skipped because the loop needs at least one more
       // item.
       while (indexer < parameters.Length - 1)
@@ -194,11 +193,10 @@ namespace RaldaNo.EvtaRia.MSSQL
         // specified datatype
         if (par is DBType)
         {
-          odbcDbType = (DBType)par;
           // A triple moves the index three places; the cast on the name throws if the list gets
           // out of step.
           indexer += 3;
-          command.Parameters.Add((string)parameters[indexer - 3], odbcDbType).Value = parameters[indexer - 1];
+          command.Parameters.Add((string)parameters[indexer - 3], (DBType)par).Value = parameters[indexer - 1];
         }
         else
         {
@@ -240,8 +238,8 @@ namespace RaldaNo.EvtaRia.MSSQL
     {
       using (SqlDataAdapter da = new SqlDataAdapter((SqlCommand)cmd.DbCommand))
       {
-        EvtaRiaAdapter dada = new EvtaRiaAdapter(this, da) { TDCommand = (TDCommand)cmd };
-        dada.FillDataTable(table);
+        EvtaRiaAdapter adapter = new EvtaRiaAdapter(this, da) { TDCommand = (TDCommand)cmd };
+        adapter.FillDataTable(table);
       }
     }
 
@@ -313,7 +311,7 @@ namespace RaldaNo.EvtaRia.MSSQL
       throw new NotImplementedException("ChangeUserPassword method is not implemented yet.");
     }
 
-    private static readonly ILogWrapper m_Log = LogWrapperManager.GetLogWrapper(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+    private static readonly ILogWrapper m_Log = LogWrapperManager.GetLogWrapper(MethodBase.GetCurrentMethod().DeclaringType);
 
     #endregion
 
@@ -338,7 +336,7 @@ namespace RaldaNo.EvtaRia.MSSQL
           var typePos = rs.GetOrdinal("TYPE");
           while (rs.Read())
           {
-            var rsOject = new MSServerObject
+            var serverObject = new MSServerObject
             {
               ObjectId = rs.GetInt32(objectIdPos),
               Name = rs.GetString(namePos)?.ToUpper().Trim() ?? "",
@@ -346,8 +344,8 @@ namespace RaldaNo.EvtaRia.MSSQL
             };
             // The ID map is local and lets the parameter pass find each owner without searching by
             // name.
-            serverObjectsById[rsOject.ObjectId] = rsOject;
-            CommonObjects.ServerObjects[rsOject.Name] = rsOject;
+            serverObjectsById[serverObject.ObjectId] = serverObject;
+            CommonObjects.ServerObjects[serverObject.Name] = serverObject;
           }
         }
 
@@ -361,36 +359,36 @@ namespace RaldaNo.EvtaRia.MSSQL
         MSServerObject currentObject = null;
         using (SqlDataReader rs = cmd.ExecuteReader())
         {
-          var paramIdPos = rs.GetOrdinal("OBJECT_ID");
+          var objectIdPos = rs.GetOrdinal("OBJECT_ID");
           var idPos = rs.GetOrdinal("PARAMETER_ID");
           var namePos = rs.GetOrdinal("NAME");
           var typeNamePos = rs.GetOrdinal("TYPE_NAME");
-          var max_lengthPos = rs.GetOrdinal("MAX_LENGTH");
+          var maxLengthPos = rs.GetOrdinal("MAX_LENGTH");
           var scalePos = rs.GetOrdinal("SCALE");
           var precisionPos = rs.GetOrdinal("PRECISION");
-          var is_cursor_RefPos = rs.GetOrdinal("IS_CURSOR_REF");
-          var is_outputPos = rs.GetOrdinal("IS_OUTPUT");
+          var isCursorRefPos = rs.GetOrdinal("IS_CURSOR_REF");
+          var isOutputPos = rs.GetOrdinal("IS_OUTPUT");
           while (rs.Read())
           {
-            var rsOjectParameter = new ServerObjectParameter
+            var serverObjectParameter = new ServerObjectParameter
             {
-              RefServerObject = rs.GetInt32(paramIdPos),
+              RefServerObject = rs.GetInt32(objectIdPos),
               Id = rs.GetInt32(idPos),
               Name = rs.GetString(namePos)?.ToUpper().Trim() ?? "",
               Type = rs.GetString(typeNamePos)?.ToUpper().Trim() ?? "",
-              Length = rs.GetInt16(max_lengthPos),
+              Length = rs.GetInt16(maxLengthPos),
               Scale = rs.GetByte(scalePos),
               Precision = rs.GetByte(precisionPos),
-              IsCursor = rs.GetBoolean(is_cursor_RefPos),
-              IsOutput = rs.GetBoolean(is_outputPos)
+              IsCursor = rs.GetBoolean(isCursorRefPos),
+              IsOutput = rs.GetBoolean(isOutputPos)
             };
             // The owner is looked up only when the object ID changes; parameters whose object is
             // not cached are dropped.
-            if (currentObject == null || currentObject.ObjectId != rsOjectParameter.RefServerObject)
-              currentObject = serverObjectsById.ContainsKey(rsOjectParameter.RefServerObject) ? serverObjectsById[rsOjectParameter.RefServerObject] : null;
+            if (currentObject == null || currentObject.ObjectId != serverObjectParameter.RefServerObject)
+              currentObject = serverObjectsById.ContainsKey(serverObjectParameter.RefServerObject) ? serverObjectsById[serverObjectParameter.RefServerObject] : null;
             // A function's return value comes through as a parameter with ID 0 and is kept with
             // the others.
-            currentObject?.Parameters.Add(rsOjectParameter);
+            currentObject?.Parameters.Add(serverObjectParameter);
           }
         }
 
@@ -398,9 +396,9 @@ namespace RaldaNo.EvtaRia.MSSQL
       }
       catch (Exception ex)
       {
-        m_Log.Fatal($"Could not ReadDBObjects", ex);
-        // Rollback comes before the rethrow; the connection opened for this transaction is not
-        // closed in either path.
+        m_Log.Fatal("Could not ReadDBObjects", ex);
+        // Rollback comes before the rethrow; Commit and Rollback both close the connection opened
+        // for this transaction.
         trans.Rollback();
         throw;
       }
@@ -413,9 +411,9 @@ namespace RaldaNo.EvtaRia.MSSQL
 
     public int GetErrorCode(Exception ex)
     {
-      var mySqlEx = ex as SqlException;
+      var sqlEx = ex as SqlException;
       // -1 means the exception is not a SqlException.
-      return mySqlEx?.ErrorCode ?? -1;
+      return sqlEx?.ErrorCode ?? -1;
     }
 
     public Exception GetDBException(Exception ex)
@@ -448,26 +446,25 @@ namespace RaldaNo.EvtaRia.MSSQL
       var sqlEx = ex as SqlException;
       if (sqlEx != null)
       {
-        // The flag is passed to TDDBException; it is true for timeout (-2), deadlock (1205) and
-        // the Azure resource-limit errors 10928 and 10929.
-        bool error;
-        var number = sqlEx.Number;
-        switch (number)
+        // The command may be run again after a timeout (-2), a network error (11), a deadlock
+        // (1205) or the Azure resource-limit errors 10928 and 10929.
+        bool allowRetry;
+        switch (sqlEx.Number)
         {
           case -2:
           case 11:
           case 1205: // Deadlock
           case 10928:
           case 10929:
-            error = true;
+            allowRetry = true;
             break;
           default:
-            error = false;
+            allowRetry = false;
             break;
         }
 
         // User-defined errors raised with RAISERROR or THROW start at 50000.
-        return new TDDBException(sqlEx, error, $"{sqlEx.Number}", sqlEx.Message, sqlEx.Number < 50000 ? OutputDataExceptionTypeEnum.DatabaseError : OutputDataExceptionTypeEnum.UserError);
+        return new TDDBException(sqlEx, allowRetry, $"{sqlEx.Number}", sqlEx.Message, sqlEx.Number < 50000 ? OutputDataExceptionTypeEnum.DatabaseError : OutputDataExceptionTypeEnum.UserError);
       }
       else
         return ex;
