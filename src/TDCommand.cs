@@ -25,7 +25,6 @@ namespace RaldaNo.EvtaRia.MSSQL
         /// </summary>
         /// <param name="command">Command Object returns from DbProvider's CreateCommand()</param>
         public TDCommand(MSProvider provider, IDbCommand command)
-            : base()
         {
             m_Provider = provider;
             DbCommand = command ?? throw new ArgumentException("Original Command could not be null");
@@ -47,7 +46,6 @@ namespace RaldaNo.EvtaRia.MSSQL
         /// </summary>
         /// <param name="command">Command Object returns from DbProvider's CreateCommand()</param>
         public TDCommand(MSProvider provider, string dbObjectName, string dbObjectOutputFields, IDbCommand command)
-            : base()
         {
             m_Provider = provider;
             // Names are upper-cased because the ServerObjects lookup in BuildQuery uses upper-case
@@ -149,7 +147,7 @@ namespace RaldaNo.EvtaRia.MSSQL
                 DbCommand.CommandText = ServerObject.GetSqlCommand(sql);
             }
 
-            // MSSQL lib. does not support GEN_ID mothod
+            // MSSQL lib. does not support GEN_ID method
             // so, build own method GEN_ID running clr from SQL...
             // Generate ID --> ExecuteScalar("SELECT dbo.GEN_ID(@seq, 1)");
             if (DbCommand.CommandText.ToUpper().Contains("GEN_ID"))
@@ -171,10 +169,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                 }
             }
 
-            // chang "||" -> "+"
+            // change "||" -> "+"
             DbCommand.CommandText = DbCommand.CommandText.Replace("||", "+");
 
-            // chang "FIRST" -> "TOP"
+            // change "FIRST" -> "TOP"
             DbCommand.CommandText = Regex.Replace(DbCommand.CommandText, @"(?i)select first", "select top");
 
             // change CURRENT_DATE -> GETDATE()
@@ -478,7 +476,7 @@ namespace RaldaNo.EvtaRia.MSSQL
 
         private string GetParametersValueList(MSServerObject serverObject)
         {
-            var parameterList = new StringBuilder();
+            var incompatibleParameters = new StringBuilder();
             try
             {
                 // đếm số tham số trong object
@@ -501,7 +499,7 @@ namespace RaldaNo.EvtaRia.MSSQL
                     var parameter = (IDataParameter)DbCommand.Parameters[soParameter.Id - 1];
                     if (
                         !parameter.ParameterName.Equals(soParameter.Name, StringComparison.InvariantCultureIgnoreCase))
-                        parameterList.AppendFormat(
+                        incompatibleParameters.AppendFormat(
                             "Found incompatible parameter [{0}: <{1}> != <{2}>] in [{3}]\\n",
                             soParameter.Id, parameter.ParameterName, soParameter.Name, DBObjectName);
 
@@ -510,8 +508,8 @@ namespace RaldaNo.EvtaRia.MSSQL
                 }
 
                 // All name mismatches are gathered first and reported together in one exception.
-                if (parameterList.Length > 0)
-                    throw new Exception(parameterList.ToString());
+                if (incompatibleParameters.Length > 0)
+                    throw new Exception(incompatibleParameters.ToString());
 
                 foreach (ServerObjectParameter soParameter in serverObject.Parameters)
                     if (soParameter.IsOutput && !string.IsNullOrWhiteSpace(soParameter.Name))
@@ -524,7 +522,7 @@ namespace RaldaNo.EvtaRia.MSSQL
             }
             catch (Exception ex)
             {
-                m_Log.Fatal($"GetParametersList\n{parameterList}", ex);
+                m_Log.Fatal($"GetParametersList\n{incompatibleParameters}", ex);
                 throw;
             }
         }
@@ -541,11 +539,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                 if (index < 0)
                     continue;
 
-                var parameter = (IDataParameter)DbCommand.Parameters[index];
-                if (parameter == null)
+                var sqlParameter = (SqlParameter)DbCommand.Parameters[index];
+                if (sqlParameter == null)
                     continue;
 
-                var sqlParameter = (SqlParameter)parameter;
 
                 if (sqlParameter.DbType != DbType.String
                     && sqlParameter.DbType != DbType.AnsiString
@@ -557,10 +554,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                 // Length -1 marks a MAX type and becomes int.MaxValue; TEXT always gets
                 // int.MaxValue.
                 if (soParameter.Scale == 0 && soParameter.Precision == 0)
-                    ((SqlParameter)parameter).Size = soParameter.Length == -1 ? int.MaxValue : soParameter.Length;
+                    sqlParameter.Size = soParameter.Length == -1 ? int.MaxValue : soParameter.Length;
 
                 if (soParameter.Type == "TEXT")
-                    ((SqlParameter)parameter).Size = int.MaxValue;
+                    sqlParameter.Size = int.MaxValue;
             }
         }
 
@@ -570,14 +567,12 @@ namespace RaldaNo.EvtaRia.MSSQL
 
         internal static string ReplaceDatetimeField(Match m)
         {
-            string value = m.Groups[1].Value + "[DATETIME]" + m.Groups[2].Value;
-            return value;
+            return m.Groups[1].Value + "[DATETIME]" + m.Groups[2].Value;
         }
 
         internal static string ReplaceDescriptionField(Match m)
         {
-            string value = m.Groups[1].Value + "[DESCRIPTION]" + m.Groups[2].Value;
-            return value;
+            return m.Groups[1].Value + "[DESCRIPTION]" + m.Groups[2].Value;
         }
     }
 }
