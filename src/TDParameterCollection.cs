@@ -26,7 +26,7 @@ namespace RaldaNo.EvtaRia.MSSQL
             return Add(new EvtaRiaParameter(new SqlParameter(parameterName, (SqlDbType)FromDBType(dbType), size)));
         }
 
-        public override ITDDataParameter Add(string parameterName, DBType dbType, int size, System.String sourceColumn) {
+        public override ITDDataParameter Add(string parameterName, DBType dbType, int size, string sourceColumn) {
             return Add(new EvtaRiaParameter(new SqlParameter(parameterName, (SqlDbType)FromDBType(dbType), size, sourceColumn)));
         }
 
@@ -46,44 +46,44 @@ namespace RaldaNo.EvtaRia.MSSQL
 
         public static int FromDBType(DBType type) {
             switch (type) {
-                case DBType.xml: return 25;
-                case DBType.blob: return 7;
-                case DBType.binary: return 1;
-                case DBType.bit: return 2;
-                case DBType.char_: return 3;
-                case DBType.cursor: return 31;
-                case DBType.datetime: return 4;
-                case DBType.decimal_: return 5;
-                case DBType.float_: return 6;
-                case DBType.guid: return 14;
-                case DBType.integer: return 8;
-                case DBType.int32: return 8;
-                case DBType.money: return 9;
-                case DBType.nchar: return 10;
-                case DBType.ntext: return 11;
-                case DBType.varbinary: return 21;
-                case DBType.varchar: return 22;
-                default: return 22;
+                case DBType.xml: return (int)SqlDbType.Xml;
+                case DBType.blob: return (int)SqlDbType.Image;
+                case DBType.binary: return (int)SqlDbType.Binary;
+                case DBType.bit: return (int)SqlDbType.Bit;
+                case DBType.char_: return (int)SqlDbType.Char;
+                case DBType.cursor: return (int)SqlDbType.Date;
+                case DBType.datetime: return (int)SqlDbType.DateTime;
+                case DBType.decimal_: return (int)SqlDbType.Decimal;
+                case DBType.float_: return (int)SqlDbType.Float;
+                case DBType.guid: return (int)SqlDbType.UniqueIdentifier;
+                case DBType.integer: return (int)SqlDbType.Int;
+                case DBType.int32: return (int)SqlDbType.Int;
+                case DBType.money: return (int)SqlDbType.Money;
+                case DBType.nchar: return (int)SqlDbType.NChar;
+                case DBType.ntext: return (int)SqlDbType.NText;
+                case DBType.varbinary: return (int)SqlDbType.VarBinary;
+                case DBType.varchar: return (int)SqlDbType.VarChar;
+                default: return (int)SqlDbType.VarChar;
             }
         }
         public static DBType ToDBType(int type) {
             switch (type) {
-                case 25: return DBType.xml;
-                case 7: return DBType.blob;
-                case 1: return DBType.binary;
-                case 2: return DBType.bit;
-                case 3: return DBType.char_;
-                case 31: return DBType.cursor;
-                case 4: return DBType.datetime;
-                case 5: return DBType.decimal_;
-                case 6: return DBType.float_;
-                case 14: return DBType.guid;
-                case 8: return DBType.integer;
-                case 9: return DBType.money;
-                case 10: return DBType.nchar;
-                case 11: return DBType.ntext;
-                case 21: return DBType.varbinary;
-                case 22: return DBType.varchar;
+                case (int)SqlDbType.Xml: return DBType.xml;
+                case (int)SqlDbType.Image: return DBType.blob;
+                case (int)SqlDbType.Binary: return DBType.binary;
+                case (int)SqlDbType.Bit: return DBType.bit;
+                case (int)SqlDbType.Char: return DBType.char_;
+                case (int)SqlDbType.Date: return DBType.cursor;
+                case (int)SqlDbType.DateTime: return DBType.datetime;
+                case (int)SqlDbType.Decimal: return DBType.decimal_;
+                case (int)SqlDbType.Float: return DBType.float_;
+                case (int)SqlDbType.UniqueIdentifier: return DBType.guid;
+                case (int)SqlDbType.Int: return DBType.integer;
+                case (int)SqlDbType.Money: return DBType.money;
+                case (int)SqlDbType.NChar: return DBType.nchar;
+                case (int)SqlDbType.NText: return DBType.ntext;
+                case (int)SqlDbType.VarBinary: return DBType.varbinary;
+                case (int)SqlDbType.VarChar: return DBType.varchar;
                 default: return DBType.object_;
             }
         }
