@@ -66,7 +66,7 @@ namespace RaldaNo.EvtaRia.MSSQL
                 }
                 // The DbType must already be set: empty or whitespace-only strings are sent as
                 // NULL, and setting the type after the value skips these rules.
-                if ((DbType == System.Data.DbType.AnsiString || DbType == System.Data.DbType.AnsiStringFixedLength || DbType == System.Data.DbType.String || DbType == System.Data.DbType.StringFixedLength)
+                if ((DbType == DbType.AnsiString || DbType == DbType.AnsiStringFixedLength || DbType == DbType.String || DbType == DbType.StringFixedLength)
                     && (DataParameter.Value == DBNull.Value || string.IsNullOrEmpty(DataParameter.Value.ToString().Trim())))
                 {
                     DataParameter.Value = DBNull.Value;

@@ -63,7 +63,7 @@ namespace RaldaNo.EvtaRia.MSSQL
 
             try
             {
-                return (DataReader.GetInt32(i) == 1 ? 1 : 0) != 0;
+                return DataReader.GetInt32(i) == 1;
             }
             catch
             {
@@ -192,7 +192,7 @@ namespace RaldaNo.EvtaRia.MSSQL
             m_Aliases = TDAlias.GetAliasesList(value);
         }
 
-        // get new names (aliasies) for fields
+        // get new names (aliases) for fields
         private string GetAliasByFieldName(string fieldName)
         {
             // Needs TDCommand to be set; readers built by TDCommand set it, readers made with the
@@ -205,10 +205,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                 {
                     // "NAME AS N" or "NAME N" gives [NAME, N]; a single word has no alias and is
                     // skipped. Returned aliases are upper case without quotes.
-                    string[] alias = field.Trim().ToUpper().Replace(" AS ", " ").Split(' ');
+                    string[] fieldAndAlias = field.Trim().ToUpper().Replace(" AS ", " ").Split(' ');
 
-                    if ((alias.Length > 1) && (alias[0].ToUpper().Equals(fieldName.ToUpper())))
-                        return alias[1].Replace("\"", "");
+                    if ((fieldAndAlias.Length > 1) && (fieldAndAlias[0].ToUpper().Equals(fieldName.ToUpper())))
+                        return fieldAndAlias[1].Replace("\"", "");
                 }
             }
             return fieldName;
@@ -224,10 +224,10 @@ namespace RaldaNo.EvtaRia.MSSQL
                 {
                     // The reverse lookup of GetAliasByFieldName: an alias gives back its field
                     // name, and an unknown alias is passed through unchanged.
-                    string[] aliaies = field.Trim().ToUpper().Replace(" AS ", " ").Split(' ');
+                    string[] fieldAndAlias = field.Trim().ToUpper().Replace(" AS ", " ").Split(' ');
 
-                    if ((aliaies.Length > 1) && (aliaies[1].ToUpper().Equals(alias.ToUpper())))
-                        return aliaies[0].Replace("\"", "");
+                    if ((fieldAndAlias.Length > 1) && (fieldAndAlias[1].ToUpper().Equals(alias.ToUpper())))
+                        return fieldAndAlias[0].Replace("\"", "");
                 }
             }
             return alias;

@@ -60,7 +60,7 @@ namespace RaldaNo.EvtaRia.MSSQL
           // Takes the argument list inside the first parentheses after the name. Example: "SELECT
           // * FROM P1(1, 'x')" gives "1, 'x'"; commas inside literals split the list wrongly.
           var inputParams = Utils.GetRegexResult(inputSql, $@"(?i){Name}(.?){{1,}}\(([^\)]+)", 2);
-          var inputParamsSplit = inputParams.Split(new[] { ',' });
+          var inputParamsSplit = inputParams.Split(',');
 
           int iCount = 0;
           foreach (var row in Parameters)

@@ -1,6 +1,5 @@
 using System.Data.SqlClient;
 using RaldaNo.EvtaRia.Core;
-using System.Data;
 
 namespace RaldaNo.EvtaRia.MSSQL
 {
@@ -22,7 +21,7 @@ namespace RaldaNo.EvtaRia.MSSQL
 
             TDCommand command = tdTransaction == null
                 ? new TDCommand(provider, new SqlCommand(query))
-                : new TDCommand(provider, new SqlCommand(query, (SqlConnection)((IDbTransaction)tdTransaction).Connection, (SqlTransaction)tdTransaction.Transaction));
+                : new TDCommand(provider, new SqlCommand(query, (SqlConnection)tdTransaction.Connection, (SqlTransaction)tdTransaction.Transaction));
 
             command.DBObjectOutputFields = output;
             return command;
