@@ -543,7 +543,6 @@ namespace RaldaNo.EvtaRia.MSSQL
                 if (sqlParameter == null)
                     continue;
 
-
                 if (sqlParameter.DbType != DbType.String
                     && sqlParameter.DbType != DbType.AnsiString
                     && sqlParameter.DbType != DbType.Decimal)
